@@ -51,6 +51,13 @@ public partial class App : Application
 
             _isInitializing = true;
 
+            if (desktop.Args?.Contains("--minimized") == true)
+            {
+                StartWithoutSplash(desktop, false);
+                base.OnFrameworkInitializationCompleted();
+                return;
+            }
+
             try
             {
                 SplashWindow splashWindow = new();
@@ -148,25 +155,37 @@ public partial class App : Application
             catch
             {
                 // Fallback: show main window directly
-                _mainWindow = new MainWindow();
-                _viewModel = _mainWindow.DataContext as MainWindowViewModel;
-
-                desktop.MainWindow = _mainWindow;
-                desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-
-                _mainWindow.Closing += MainWindow_Closing;
-
-                _mainWindow.Show();
-
-                // Listen for shutdown requests
-                AppEvents.ShutdownRequested
-                    .AsObservable()
-                    .ObserveOn(RxApp.MainThreadScheduler)
-                    .Subscribe(byUser => desktop.Shutdown());
+                StartWithoutSplash(desktop, true);
             }
         }
 
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>
+    /// Creates the main window without the splash; it is shown unless the program was started
+    /// with the system (--minimized), where it waits in the tray.
+    /// </summary>
+    private void StartWithoutSplash(IClassicDesktopStyleApplicationLifetime desktop, bool show)
+    {
+        _mainWindow = new MainWindow();
+        _viewModel = _mainWindow.DataContext as MainWindowViewModel;
+
+        desktop.MainWindow = _mainWindow;
+        desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+
+        _mainWindow.Closing += MainWindow_Closing;
+
+        if (show)
+        {
+            _mainWindow.Show();
+        }
+
+        // Listen for shutdown requests
+        AppEvents.ShutdownRequested
+            .AsObservable()
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(byUser => desktop.Shutdown());
     }
 
     private void MainWindow_Closing(object? sender, WindowClosingEventArgs e)

@@ -13,7 +13,7 @@ namespace PRILEDEX.Desktop.Views;
 /// <summary>
 /// Dialog that forces English text while open and puts back the previous culture when closed.
 /// </summary>
-public class AboutWindow : Window
+public partial class AboutWindow : Window
 {
     private CultureInfo _originalCulture;
 

@@ -24,6 +24,7 @@ private readonly MainWindowViewModel _viewModel;
 public MainWindow()
 {
 InitializeComponent();
+ServerList.ItemTemplate = CreateServerItemTemplate();
 
         var clipboardService = new ClipboardService();
         var autoStartupService = new AutoStartupService();

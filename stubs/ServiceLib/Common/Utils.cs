@@ -1,0 +1,31 @@
+// Stand-in for the outside ServiceLib library: the path helpers that PRILEDEX calls.
+namespace ServiceLib.Common;
+
+public static class Utils
+{
+    /// <summary>The program's folder.</summary>
+    public static string StartupPath() => AppContext.BaseDirectory;
+
+    public static string? GetExePath() => Environment.ProcessPath;
+
+    /// <summary>The program's config folder (settings, database, PAC file), created when missing.</summary>
+    public static string GetConfigPath(string name = "")
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(StartupPath(), "guiConfigs")).FullName;
+        return Path.Combine(dir, name);
+    }
+
+    /// <summary>The folder of the core's config files, created when missing.</summary>
+    public static string GetBinConfigPath(string name = "")
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(StartupPath(), "binConfigs")).FullName;
+        return Path.Combine(dir, name);
+    }
+
+    /// <summary>The folder of the core binaries and geo files, created when missing.</summary>
+    public static string GetBinPath(string name = "")
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(StartupPath(), "bin")).FullName;
+        return Path.Combine(dir, name);
+    }
+}
