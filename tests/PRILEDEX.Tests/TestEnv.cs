@@ -23,14 +23,14 @@ using ServiceLib.Models;
 namespace PRILEDEX.Tests;
 
 /// <summary>
-/// The program's App on Avalonia's headless platform, in a desktop lifetime as a start with the
+/// The program's App, as Program builds it, on Avalonia's headless platform, in a desktop lifetime as a start with the
 /// system (--minimized) gives it.
 /// </summary>
 public class TestApp
 {
     public static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new() { Args = ["--minimized"] };
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
 /// <summary>

@@ -358,7 +358,7 @@ public class MainWindowViewModel : ReactiveObject
         StatusMessage = added > 0 ? string.Format(ResUI.ServersAddedFormat, added) : ResUI.VlessServerNotFound;
         if (nonVless.Count > 0)
         {
-            StatusMessage += $" {ResUI.VlessOnlySupported} ({string.Join(", ", nonVless)})";
+            StatusMessage += $" {ResUI.VlessOnlySupported} {string.Join(", ", nonVless)}";
         }
     }
 
