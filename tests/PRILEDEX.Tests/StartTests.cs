@@ -11,7 +11,7 @@ public class StartTests
     public Task Start_minimized_keeps_the_window_in_the_tray_and_the_window_switches_tabs() => TestEnv.RunOnUi(async () =>
     {
         // The session's App started with --minimized: its main window exists but is not shown.
-        var trayWindow = Assert.IsType<MainWindow>(TestApp.Lifetime.MainWindow);
+        var trayWindow = Assert.IsType<MainWindow>(TestEnv.StartWindow);
         Assert.False(trayWindow.IsVisible);
         Assert.IsType<MainWindowViewModel>(trayWindow.DataContext);
 

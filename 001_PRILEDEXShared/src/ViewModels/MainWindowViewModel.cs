@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reactive.Concurrency;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -49,6 +51,7 @@ public class MainWindowViewModel : ReactiveObject
     private bool _isConnecting;
     private string _subscriptionLink = string.Empty;
     private ServerDisplayItem? _selectedServer;
+    private ResUI _resUI = ResUI.Instance;
 
     /// <summary>Label of a row's connect button: Disconnect for the connected row, else Connect.</summary>
     public static FuncValueConverter<bool, string> ConnectionTextConverter { get; } =
@@ -71,9 +74,11 @@ public class MainWindowViewModel : ReactiveObject
         _vpnService.ConnectionStatusChanged += OnConnectionStatusChanged;
         _vpnService.ErrorOccurred += (_, message) => StatusMessage = string.Format(ResUI.ConnectionFailedFormat, message);
 
-        // Texts bound through ResUI are read again in the new language.
+        // Texts bound through ResUI are read again in the new language: a new instance makes the
+        // bindings take it as a change.
         ResUI.CultureChanged += (_, _) =>
         {
+            _resUI = new ResUI();
             this.RaisePropertyChanged(nameof(ResUI));
             this.RaisePropertyChanged(nameof(ConnectionStatusText));
             this.RaisePropertyChanged(nameof(RecentServerText));
@@ -100,7 +105,7 @@ public class MainWindowViewModel : ReactiveObject
 
     #region Properties
 
-    public ResUI ResUI => ResUI.Instance;
+    public ResUI ResUI => _resUI;
 
     /// <summary>0 Home, 1 Settings, 2 MyPage.</summary>
     public int CurrentTab
@@ -200,7 +205,7 @@ public class MainWindowViewModel : ReactiveObject
             if (value && !Environment.IsPrivilegedProcess)
             {
                 StatusMessage = ResUI.AdminPrivilegesRequiredForTun;
-                this.RaisePropertyChanged();
+                PutControlBack(stored => _settings.EnableTun = stored, false);
                 return;
             }
             _settings.EnableTun = value;
@@ -260,14 +265,29 @@ public class MainWindowViewModel : ReactiveObject
             if (_autoStartupService?.SetAutoStartup(value) != true)
             {
                 StatusMessage = ResUI.ErrorPrefix + ResUI.AutoStartup;
-                // The checkbox goes back to the stored state.
-                this.RaisePropertyChanged();
+                PutControlBack(stored => _settings.AutoStartup = stored, !value);
                 return;
             }
             _settings.AutoStartup = value;
             SaveSettings();
             this.RaisePropertyChanged();
         }
+    }
+
+    /// <summary>
+    /// Puts a refused change's control back to the stored value. A binding ignores a change raised
+    /// while it writes, and only passes on a value that differs from the last one it read, so the
+    /// control is shown the refused value and then the stored one, once that write is over.
+    /// </summary>
+    private void PutControlBack(Action<bool> setStored, bool stored, [CallerMemberName] string? propertyName = null)
+    {
+        RxApp.MainThreadScheduler.Schedule(() =>
+        {
+            setStored(!stored);
+            this.RaisePropertyChanged(propertyName);
+            setStored(stored);
+            this.RaisePropertyChanged(propertyName);
+        });
     }
 
     public void SetAutoStartupService(IAutoStartupService autoStartupService)
