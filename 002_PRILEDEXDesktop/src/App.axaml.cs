@@ -171,13 +171,15 @@ public partial class App : Application
         _mainWindow = new MainWindow();
         _viewModel = _mainWindow.DataContext as MainWindowViewModel;
 
-        desktop.MainWindow = _mainWindow;
         desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         _mainWindow.Closing += MainWindow_Closing;
 
+        // The lifetime shows its main window when it starts, so a start in the tray leaves it
+        // unset until ShowMainWindow.
         if (show)
         {
+            desktop.MainWindow = _mainWindow;
             _mainWindow.Show();
         }
 
@@ -267,6 +269,10 @@ public partial class App : Application
     {
         // The tray menu exists before the main window, so early clicks do nothing.
         if (_mainWindow == null) return;
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            desktop.MainWindow = _mainWindow;
+        }
         _mainWindow.Show();
         // Showing alone does not restore a minimized window.
         _mainWindow.WindowState = WindowState.Normal;

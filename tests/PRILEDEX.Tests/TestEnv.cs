@@ -59,7 +59,7 @@ public static class TestEnv
         var thread = new Thread(() =>
         {
             TestApp.BuildAvaloniaApp().SetupWithLifetime(TestApp.Lifetime);
-            StartWindow = TestApp.Lifetime.MainWindow;
+            MainWindowAtStart = TestApp.Lifetime.MainWindow;
             ready.SetResult();
             Dispatcher.UIThread.MainLoop(CancellationToken.None);
         }) { IsBackground = true };
@@ -69,8 +69,8 @@ public static class TestEnv
 
     public static Config Config => AppManager.Instance.Config!;
 
-    /// <summary>The main window that the App made at its start.</summary>
-    public static Avalonia.Controls.Window? StartWindow { get; private set; }
+    /// <summary>The lifetime's main window right after the App's set-up, which the lifetime's start would show.</summary>
+    public static Avalonia.Controls.Window? MainWindowAtStart { get; private set; }
 
     /// <summary>Runs the test body on the UI thread, after clearing the stored servers, subscriptions and settings.</summary>
     public static async Task RunOnUi(Func<Task> body)
