@@ -9,23 +9,17 @@ public static class Utils
     public static string? GetExePath() => Environment.ProcessPath;
 
     /// <summary>The program's config folder (settings, database, PAC file), created when missing.</summary>
-    public static string GetConfigPath(string name = "")
-    {
-        var dir = Directory.CreateDirectory(Path.Combine(StartupPath(), "guiConfigs")).FullName;
-        return Path.Combine(dir, name);
-    }
+    public static string GetConfigPath(string name = "") => InFolder("guiConfigs", name);
 
     /// <summary>The folder of the core's config files, created when missing.</summary>
-    public static string GetBinConfigPath(string name = "")
-    {
-        var dir = Directory.CreateDirectory(Path.Combine(StartupPath(), "binConfigs")).FullName;
-        return Path.Combine(dir, name);
-    }
+    public static string GetBinConfigPath(string name = "") => InFolder("binConfigs", name);
 
     /// <summary>The folder of the core binaries and geo files, created when missing.</summary>
-    public static string GetBinPath(string name = "")
+    public static string GetBinPath(string name = "") => InFolder("bin", name);
+
+    private static string InFolder(string folder, string name)
     {
-        var dir = Directory.CreateDirectory(Path.Combine(StartupPath(), "bin")).FullName;
+        var dir = Directory.CreateDirectory(Path.Combine(StartupPath(), folder)).FullName;
         return Path.Combine(dir, name);
     }
 }

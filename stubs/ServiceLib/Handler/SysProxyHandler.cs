@@ -68,7 +68,7 @@ public static class SysProxyHandler
 
     private static async Task<bool> RunGsettings(string[] args)
     {
-        var psi = new ProcessStartInfo("gsettings") { RedirectStandardError = true, UseShellExecute = false };
+        var psi = new ProcessStartInfo("gsettings") { UseShellExecute = false };
         psi.ArgumentList.Add("set");
         foreach (var arg in args)
         {

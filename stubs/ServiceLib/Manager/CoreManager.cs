@@ -50,7 +50,7 @@ public class CoreManager
             return;
         }
 
-        var psi = new ProcessStartInfo(core) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo(core) { UseShellExecute = false };
         psi.ArgumentList.Add("-config");
         psi.ArgumentList.Add(configPath);
         _process = Process.Start(psi);
@@ -58,10 +58,6 @@ public class CoreManager
         {
             return;
         }
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
 
         // Waits until the local inbound accepts connections, or the core has exited.
         for (var i = 0; i < 50 && !_process.HasExited; i++)
