@@ -28,10 +28,13 @@ public class ServiceTests
         Assert.Equal(("none", "xtls-rprx-vision", "ws", "tls", "a.test", "/ws", "h.test"),
             (first.Security, first.Flow, first.Network, first.StreamSecurity, first.Sni, first.Path, first.RequestHost));
 
-        // Plain text works as well as base64, and an update replaces the subscription's servers.
-        web.Set("/sub", TestEnv.VlessLink(Guid.NewGuid().ToString(), 1004, "NEW"));
+        // Plain text works as well as base64, and an update replaces the subscription's servers:
+        // one listed again keeps its IndexId, one no longer listed is gone.
+        web.Set("/sub", TestEnv.VlessLink(servers[1].Id!, 1002, "TOKYO-01") + "\n" + TestEnv.VlessLink(Guid.NewGuid().ToString(), 1004, "NEW"));
         Assert.True(await service.UpdateAllSubscriptionsAsync());
-        Assert.Equal(1004, Assert.Single(await service.GetVlessServersAsync()).Port);
+        var updated = (await service.GetVlessServersAsync()).OrderBy(s => s.Port).ToList();
+        Assert.Equal([1002, 1004], updated.Select(s => s.Port));
+        Assert.Equal(servers[1].IndexId, updated[0].IndexId);
     });
 
     [Fact]

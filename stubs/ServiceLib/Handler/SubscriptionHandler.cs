@@ -56,6 +56,15 @@ public static class SubscriptionHandler
             foreach (var profile in profiles)
             {
                 profile.Subid = sub.Id;
+                // A server the subscription still lists keeps its id, so the connected row and
+                // the last connected server still find it; each stored id is taken once.
+                var kept = old.Find(x => x.ConfigType == profile.ConfigType && x.Address == profile.Address
+                    && x.Port == profile.Port && x.Id == profile.Id);
+                if (kept != null)
+                {
+                    profile.IndexId = kept.IndexId;
+                    old.Remove(kept);
+                }
                 await SQLiteHelper.Instance.InsertAsync(profile);
             }
             await updateFunc(true, $"{sub.Remarks}: {profiles.Count}개 서버 업데이트 성공");
