@@ -33,8 +33,7 @@ public static class ConfigHandler
         var added = 0;
         foreach (var profile in ParseLinks(strData))
         {
-            if (stored.Any(x => x.ConfigType == profile.ConfigType && x.Address == profile.Address
-                && x.Port == profile.Port && x.Id == profile.Id))
+            if (stored.Any(x => IsSameServer(x, profile)))
             {
                 continue;
             }
@@ -45,6 +44,10 @@ public static class ConfigHandler
         }
         return added;
     }
+
+    /// <summary>Whether two profiles are the same server: same type, address, port and user id.</summary>
+    internal static bool IsSameServer(ProfileItem a, ProfileItem b) =>
+        a.ConfigType == b.ConfigType && a.Address == b.Address && a.Port == b.Port && a.Id == b.Id;
 
     /// <summary>Decodes a subscription body and parses every link in it that can be read.</summary>
     public static List<ProfileItem> ParseLinks(string strData)

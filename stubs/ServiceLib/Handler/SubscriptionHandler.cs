@@ -58,8 +58,7 @@ public static class SubscriptionHandler
                 profile.Subid = sub.Id;
                 // A server the subscription still lists keeps its id, so the connected row and
                 // the last connected server still find it; each stored id is taken once.
-                var kept = old.Find(x => x.ConfigType == profile.ConfigType && x.Address == profile.Address
-                    && x.Port == profile.Port && x.Id == profile.Id);
+                var kept = old.Find(x => ConfigHandler.IsSameServer(x, profile));
                 if (kept != null)
                 {
                     profile.IndexId = kept.IndexId;
