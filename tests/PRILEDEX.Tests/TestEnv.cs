@@ -72,7 +72,8 @@ public static class TestEnv
     /// <summary>The lifetime's main window right after the App's set-up, which the lifetime's start would show.</summary>
     public static Avalonia.Controls.Window? MainWindowAtStart { get; private set; }
 
-    /// <summary>Runs the test body on the UI thread, after clearing the stored servers, subscriptions and settings.</summary>
+    /// <summary>Runs the test body on the UI thread, after clearing the stored servers, subscriptions and settings
+    /// and putting the core's settings back to their defaults.</summary>
     public static async Task RunOnUi(Func<Task> body)
     {
         await _uiThread.Value;
@@ -88,6 +89,9 @@ public static class TestEnv
                 await SQLiteHelper.Instance.DeleteAsync(sub);
             }
             File.Delete(AppSettings.GetConfigPath());
+            // The core's settings as a start without stored settings hands them on; an earlier test may have changed them.
+            var defaults = new AppSettings();
+            (Config.EnableTun, Config.RuleMode, Config.SysProxyType) = (defaults.EnableTun, defaults.RoutingMode, defaults.SystemProxyType);
             try
             {
                 await body();
