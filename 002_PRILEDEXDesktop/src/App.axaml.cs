@@ -250,12 +250,12 @@ public partial class App : Application
         }
     }
 
-    private void MenuExit_Click(object? sender, EventArgs e)
+    private async void MenuExit_Click(object? sender, EventArgs e)
     {
         // Disconnect VPN before exiting
         if (_viewModel?.IsConnected == true)
         {
-            _viewModel.ToggleConnectionCommand.Execute(null);
+            await _viewModel.DisconnectAsync();
         }
 
         // Exit application
