@@ -50,6 +50,12 @@ public class HomeTests
         var texts = window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
         Assert.Contains("SEOUL-01", texts);
         Assert.Contains("---", texts);
+
+        // The same link again keeps one subscription and lists each server once.
+        await TestEnv.Run(viewModel.ImportSubscriptionCommand);
+        Assert.StartsWith(ResUI.ServerAlreadyRegistered, viewModel.StatusMessage);
+        Assert.Equal(2, viewModel.Servers.Count);
+        Assert.Single(await SQLiteHelper.Instance.TableAsync<SubItem>().ToListAsync());
     });
 
     [Fact]

@@ -36,21 +36,25 @@ public class SubscriptionService
             return false;
         }
 
-        // Every call inserts a new SubItem with a fresh Guid. Adding the same URL twice stores two
-        // subscriptions instead of updating the first.
         try
         {
             // 구독 아이템 생성 또는 업데이트
-            var subItem = new SubItem
+            var subItem = await SQLiteHelper.Instance.TableAsync<SubItem>()
+                .Where(x => x.Url == subscriptionUrl)
+                .FirstOrDefaultAsync();
+            if (subItem == null)
             {
-                Id = Guid.NewGuid().ToString(),
-                Remarks = "PRILEDEX Subscription",
-                Url = subscriptionUrl,
-                Enabled = true
-            };
+                subItem = new SubItem
+                {
+                    Id = Guid.NewGuid().ToString(),
+                    Remarks = "PRILEDEX Subscription",
+                    Url = subscriptionUrl,
+                    Enabled = true
+                };
 
-            // 데이터베이스에 저장
-            await SQLiteHelper.Instance.InsertAsync(subItem);
+                // 데이터베이스에 저장
+                await SQLiteHelper.Instance.InsertAsync(subItem);
+            }
 
             // 서버 목록 업데이트
             await SubscriptionHandler.UpdateProcess(_config, subItem.Id, false, async (bool success, string message) =>

@@ -366,6 +366,7 @@ public class MainWindowViewModel : ReactiveObject
         StatusMessage = ResUI.FetchingSubscription;
         _lastError = null;
         var before = (await _subscriptionService.GetVlessServersAsync()).Count;
+        var known = (await _subscriptionService.GetSubscriptionsAsync()).Any(s => s.Url == link);
         var success = await _subscriptionService.AddOrUpdateSubscriptionAsync(link);
         var nonVless = await RemoveNonVlessAsync();
         await LoadServersAsync();
@@ -375,7 +376,7 @@ public class MainWindowViewModel : ReactiveObject
         }
 
         var added = Servers.Count - before;
-        StatusMessage = added > 0 ? string.Format(ResUI.ServersAddedFormat, added) : ResUI.VlessServerNotFound;
+        StatusMessage = added > 0 ? string.Format(ResUI.ServersAddedFormat, added) : known ? ResUI.ServerAlreadyRegistered : ResUI.VlessServerNotFound;
         if (nonVless.Count > 0)
         {
             StatusMessage += $" {ResUI.VlessOnlySupported} {string.Join(", ", nonVless)}";
