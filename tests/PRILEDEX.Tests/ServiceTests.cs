@@ -44,9 +44,11 @@ public class ServiceTests
         var errors = new List<string>();
         service.ErrorOccurred += (_, message) => errors.Add(message);
 
-        await service.AddOrUpdateSubscriptionAsync($"http://127.0.0.1:{TestEnv.FreePort()}/sub");
+        Assert.False(await service.AddOrUpdateSubscriptionAsync($"http://127.0.0.1:{TestEnv.FreePort()}/sub"));
         Assert.Single(errors);
         Assert.Empty(await service.GetVlessServersAsync());
+        Assert.False(await service.UpdateAllSubscriptionsAsync());
+        Assert.Equal(2, errors.Count);
 
         var stored = Assert.Single(await service.GetSubscriptionsAsync());
         Assert.False(await service.RemoveSubscriptionAsync("unknown"));
@@ -75,5 +77,10 @@ public class ServiceTests
         Assert.False(vpn.IsConnected);
         // The same request fails once the core's port is closed, so it went through the core.
         await Assert.ThrowsAsync<HttpRequestException>(() => http.GetStringAsync(web.Url + "/hello"));
+
+        // A server whose id the core refuses fails to connect, though config.json is left from the connection before.
+        profile.Id = "not-a-uuid";
+        Assert.False(await vpn.ConnectAsync(profile));
+        Assert.False(vpn.IsConnected);
     });
 }

@@ -57,22 +57,27 @@ public class SubscriptionService
             }
 
             // 서버 목록 업데이트
+            var failed = false;
             await SubscriptionHandler.UpdateProcess(_config, subItem.Id, false, async (bool success, string message) =>
             {
-                // A failure reported by the handler only raises ErrorOccurred. The method still
-                // counts servers, raises SubscriptionUpdated and returns true.
+                // A failure reported by the handler raises ErrorOccurred, and the method returns
+                // false without raising SubscriptionUpdated.
                 if (!success)
                 {
+                    failed = true;
                     OnError(message);
                 }
                 await Task.CompletedTask;
             });
+            if (failed)
+            {
+                return false;
+            }
 
             // VLESS 서버만 필터링하여 가져오기
             var VlessServers = await GetVlessServersAsync();
-            // The count covers every VLESS profile in the table, not just the profiles from this
-            // subscription.
-            OnSubscriptionUpdated(VlessServers.Count, subscriptionUrl);
+            // The count covers the VLESS profiles from this subscription.
+            OnSubscriptionUpdated(VlessServers.Count(x => x.Subid == subItem.Id), subscriptionUrl);
             return true;
         }
         catch (Exception ex)
@@ -102,16 +107,22 @@ public class SubscriptionService
     {
         try
         {
+            var failed = false;
             await SubscriptionHandler.UpdateProcess(_config, string.Empty, false, async (bool success, string message) =>
             {
                 if (!success)
                 {
+                    failed = true;
                     OnError(message);
                 }
                 await Task.CompletedTask;
             });
 
-            // As above, handler failures still lead to a success event and a true result.
+            // As above, a handler failure gives false and no success event.
+            if (failed)
+            {
+                return false;
+            }
             var VlessServers = await GetVlessServersAsync();
             OnSubscriptionUpdated(VlessServers.Count, "전체 구독");
             return true;
@@ -138,14 +149,18 @@ public class SubscriptionService
     {
         try
         {
-            // Returns false without raising an error when no subscription has this id. This method
-            // deletes only the SubItem row.
+            // Returns false without raising an error when no subscription has this id. The
+            // subscription's servers are deleted with it.
             var subItem = await SQLiteHelper.Instance.TableAsync<SubItem>()
                 .Where(x => x.Id == subscriptionId)
                 .FirstOrDefaultAsync();
 
             if (subItem != null)
             {
+                foreach (var profile in await SQLiteHelper.Instance.TableAsync<ProfileItem>().Where(x => x.Subid == subscriptionId).ToListAsync())
+                {
+                    await SQLiteHelper.Instance.DeleteAsync(profile);
+                }
                 await SQLiteHelper.Instance.DeleteAsync(subItem);
                 return true;
             }
