@@ -22,6 +22,7 @@ public class VpnConnectionService
     private ProfileItem? _currentProfile;
     private bool _isConnected;
     private bool _isInitialized;
+    private bool _coreFailed;
 
     public event EventHandler<ConnectionStatusChangedEventArgs>? ConnectionStatusChanged;
     public event EventHandler<string>? ErrorOccurred;
@@ -41,18 +42,20 @@ public class VpnConnectionService
     {
         if (_isInitialized) return;
 
+        _coreFailed = false;
         await CoreManager.Instance.Init(_config, async (bool success, string message) =>
         {
             if (!success)
             {
+                _coreFailed = true;
                 OnError(message);
             }
             await Task.CompletedTask;
         });
 
-        // The flag is set once Init returns, even if Init reported failure through the callback,
-        // so a failed initialisation is not retried.
-        _isInitialized = true;
+        // A failure reported through the callback leaves the flag unset, so the next connect tries
+        // Init again.
+        _isInitialized = !_coreFailed;
     }
 
     /// <summary>
@@ -78,17 +81,21 @@ public class VpnConnectionService
             OnStatusChanged(ConnectionStatus.Connecting, profile.Remarks ?? "Unknown");
 
             // 실제 코어 로딩 및 연결 수행
+            _coreFailed = false;
             await CoreManager.Instance.LoadCore(profile);
             
             // 연결 안정화를 위한 잠시 대기
             await Task.Delay(500);
 
-            // 파일 존재 유무로 성공 여부를 확인
-            if (!File.Exists(Utils.GetBinConfigPath("config.json")))
+            // 코어가 보고한 실패와 파일 존재 유무로 성공 여부를 확인
+            if (_coreFailed || !File.Exists(Utils.GetBinConfigPath("config.json")))
             {
-                // Success is judged only by whether config.json exists in the bin config folder,
-                // checked 500 ms after LoadCore.
-                OnError("연결 설정 파일 생성 실패");
+                // A config.json left by an earlier connection does not count when the core
+                // reported a failure while loading; its own message has been raised then.
+                if (!_coreFailed)
+                {
+                    OnError("연결 설정 파일 생성 실패");
+                }
                 OnStatusChanged(ConnectionStatus.Disconnected, string.Empty);
                 return false;
             }
@@ -113,8 +120,8 @@ public class VpnConnectionService
     {
         try
         {
-            // If CoreStop throws, the connected state and profile are kept and Disconnected is not
-            // raised.
+            // If CoreStop throws, the connected state and profile are kept and that state is raised
+            // again.
             OnStatusChanged(ConnectionStatus.Disconnecting, _currentProfile?.Remarks ?? string.Empty);
             await CoreManager.Instance.CoreStop();
             _isConnected = false;
@@ -125,6 +132,7 @@ public class VpnConnectionService
         catch (Exception ex)
         {
             OnError($"연결 해제 중 오류 발생: {ex.Message}");
+            OnStatusChanged(_isConnected ? ConnectionStatus.Connected : ConnectionStatus.Disconnected, _currentProfile?.Remarks ?? string.Empty);
             return false;
         }
     }
