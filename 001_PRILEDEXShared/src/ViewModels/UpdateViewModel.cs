@@ -14,7 +14,7 @@ namespace PRILEDEX.Shared.ViewModels;
 /// <summary>
 /// View model for the update screen. Each component (the app, three cores and the geo files) has an
 /// Enabled switch read when a check starts, a Status line holding the latest service message, and
-/// an Updated flag. Updated flags are only ever set to true here and are not reset between runs.
+/// an Updated flag. Updated flags are set to true by a run's messages and reset when each run starts.
 /// </summary>
 public class UpdateViewModel : ReactiveObject
 {
@@ -180,6 +180,7 @@ public class UpdateViewModel : ReactiveObject
         try
         {
             _lstUpdated.Clear();
+            V2rayNUpdated = XrayUpdated = MihomoUpdated = SingBoxUpdated = GeoFilesUpdated = false;
             if (V2rayNEnabled)
             {
                 _lstUpdated.Add(new() { CoreType = _v2rayN, });
