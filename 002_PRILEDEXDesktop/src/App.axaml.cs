@@ -138,6 +138,12 @@ public partial class App : Application
                                 // not only on explicit shutdown.
                                 desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
                                 _mainWindow.Closing += MainWindow_Closing;
+
+                                // Listen for shutdown requests
+                                AppEvents.ShutdownRequested
+                                    .AsObservable()
+                                    .ObserveOn(RxApp.MainThreadScheduler)
+                                    .Subscribe(byUser => desktop.Shutdown());
                             }
 
                             // The same order applies here: switch the main window first, then
