@@ -1,269 +1,363 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Presenters;
-using Avalonia.Controls.Templates;
-using Avalonia.Data;
-using Avalonia.Data.Converters;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
-using PRILEDEX.Desktop.Converters;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
 using PRILEDEX.Desktop.Services;
 using PRILEDEX.Shared.ViewModels;
-using System.Net.Sockets;
-using Avalonia.Threading;
-using System.Threading.Channels;
+using ReactiveUI;
 
 namespace PRILEDEX.Desktop.Views
 {
-    public partial class MainWindow : Window
-    {
-        /// <summary>
-        /// Immutable brushes can be shared as statics across every control that uses these
-        /// templates. The background is fully transparent rather than null, so the whole padded
-        /// area still takes pointer input.
-        /// </summary>
-        private static readonly IBrush TransparentBrush = new ImmutableSolidColorBrush(Color.FromUInt32(0x00FFFFFF));
-        private static readonly IBrush LightGreenBrush = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF81C784));
-        private static readonly IBrush BlueGreyBrush = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFB0BEC5));
-        private static readonly IBrush GreenBrush = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF4CAF50));
+/// <summary>
+/// MainWindow.xaml에 대한 상호 작용 논리
+/// </summary>
+public partial class MainWindow : Window
+{
+private readonly MainWindowViewModel _viewModel;
+public MainWindow()
+{
+InitializeComponent();
+ServerList.ItemTemplate = CreateServerItemTemplate();
 
-        /// <summary>
-        /// These part names let the control and its styles find the template's parts through the
-        /// name scope.
-        /// </summary>
-        private const string ContentPresenterPartName = "PART_ContentPresenter";
-        private const string BorderPartName = "PART_Border";
+        var clipboardService = new ClipboardService();
+        var autoStartupService = new AutoStartupService();
+        _viewModel = new MainWindowViewModel(clipboardService);
+        _viewModel.SetAutoStartupService(autoStartupService); // 자동 시작 서비스 주입
+        DataContext = _viewModel;
+// 업데이트 창 열기 요청 처리
+_viewModel.OnUpdateWindowRequested += OpenUpdateWindow;
 
-        private static FuncControlTemplate<ContentControl> CreatePaddedPresenterTemplate()
-        {
-            return CreatePresenterTemplate(new Thickness(16, 8, 16, 8), null, new Thickness(0), null);
-        }
+// 연결 종료 확인 다이얼로그 요청 처리
+_viewModel.OnConfirmDisconnectRequested += ShowConfirmDisconnectDialog;
 
-        private static FuncControlTemplate<ContentControl> CreatePlainPresenterTemplate()
-        {
-            return CreatePresenterTemplate(new Thickness(0), null, new Thickness(0), null);
-        }
+// 언어 변경 재시작 다이얼로그 요청 처리
+_viewModel.OnLanguageRestartRequested += ShowLanguageRestartDialog;
 
-        private static FuncControlTemplate<ContentControl> CreateGreenOutlinedPresenterTemplate()
-        {
-            return CreatePresenterTemplate(new Thickness(8, 6, 8, 6), LightGreenBrush, new Thickness(1), new CornerRadius(6));
-        }
+// 로드 후 레이아웃 강제 갱신
+Loaded += MainWindow_Loaded;
 
-        private static FuncControlTemplate<ContentControl> CreateGreyOutlinedPresenterTemplate()
-        {
-            return CreatePresenterTemplate(new Thickness(8, 6, 8, 6), BlueGreyBrush, new Thickness(1), new CornerRadius(6));
-        }
+// 윈도우가 로드된 후 호버 효과 설정
+Loaded += (s, e) => {
+// Hover handlers are attached after load so that FindControl can resolve the named parts; each
+// missing control is skipped without error.
+SetupHoverEffects();
+};
 
-        private static FuncControlTemplate<ContentControl> CreateGreenFilledTemplate()
-        {
-            return new FuncControlTemplate<ContentControl>((parent, scope) =>
-            {
-                // The border draws the green fill and rounded corners, and its padding is zero.
-                // The inner spacing comes from the presenter's padding, 12 at the sides and 6 at
-                // the top and bottom.
-                var border = new Border { Name = BorderPartName };
-                scope.Register(BorderPartName, border);
-                border.SetValue(Border.BackgroundProperty, GreenBrush, BindingPriority.Template);
-                border.SetValue(Border.BorderThicknessProperty, new Thickness(0), BindingPriority.Template);
-                border.SetValue(Border.CornerRadiusProperty, new CornerRadius(6), BindingPriority.Template);
-                border.SetValue(Decorator.PaddingProperty, new Thickness(0), BindingPriority.Template);
-                border.SetValue(Layoutable.MarginProperty, new Thickness(0), BindingPriority.Template);
+// 중복 실행 시 창 활성화 (null일 수 있음)
+if (Program.ProgramStarted != null)
+{
+// With executeOnlyOnce false the wait re-arms after each signal, so every later launch that sets
+// the event brings this window back, not just the first; -1 means no timeout.
+ThreadPool.RegisterWaitForSingleObject(Program.ProgramStarted, OnProgramStarted, null, -1, false);
+}
+}
 
-                var presenter = new ContentPresenter { Name = ContentPresenterPartName };
-                border.Child = presenter;
-                scope.Register(ContentPresenterPartName, presenter);
-                presenter.SetValue(ContentPresenter.PaddingProperty, new Thickness(12, 6, 12, 6), BindingPriority.Template);
-                presenter.SetValue(Layoutable.MarginProperty, new Thickness(0), BindingPriority.Template);
-                BindPresenterContent(presenter);
+private void OnProgramStarted(object state, bool timeout)
+{
+// The callback runs on a thread-pool thread, so the window must be touched only after posting to
+// the UI thread.
+Dispatcher.UIThread.Post(() =>
+{
+ShowHideWindow(true);
+}, DispatcherPriority.Default);
+}
 
-                return border;
-            });
-        }
+public void ShowHideWindow(bool show)
+{
+if (show)
+{
+Show();
+// Show alone leaves a minimized window minimized; restoring the state first lets Activate bring it
+// to the front.
+if (WindowState == WindowState.Minimized)
+{
+WindowState = WindowState.Normal;
+}
 
-        /// <summary>
-        /// A null borderBrush or cornerRadius leaves that property unset, so it keeps whatever the
-        /// presenter would otherwise get. Each call returns a new template, and its lambda builds a
-        /// fresh presenter for every control it is applied to.
-        /// </summary>
-        private static FuncControlTemplate<ContentControl> CreatePresenterTemplate(Thickness padding, IBrush borderBrush, Thickness borderThickness, CornerRadius? cornerRadius)
-        {
-            return new FuncControlTemplate<ContentControl>((parent, scope) =>
-            {
-                var presenter = new ContentPresenter { Name = ContentPresenterPartName };
-                scope.Register(ContentPresenterPartName, presenter);
-                // Values are set at template priority, so a local value still overrides them.
-                presenter.SetValue(ContentPresenter.BackgroundProperty, TransparentBrush, BindingPriority.Template);
-                if (borderBrush != null)
-                {
-                    presenter.SetValue(ContentPresenter.BorderBrushProperty, borderBrush, BindingPriority.Template);
-                }
-                presenter.SetValue(ContentPresenter.BorderThicknessProperty, borderThickness, BindingPriority.Template);
-                if (cornerRadius.HasValue)
-                {
-                    presenter.SetValue(ContentPresenter.CornerRadiusProperty, cornerRadius.Value, BindingPriority.Template);
-                }
-                presenter.SetValue(ContentPresenter.PaddingProperty, padding, BindingPriority.Template);
-                presenter.SetValue(Layoutable.MarginProperty, new Thickness(0), BindingPriority.Template);
-                BindPresenterContent(presenter);
+Activate();
+Focus(NavigationMethod.Unspecified); // 창 포커스 안정성 개선
+}
+else
+{
+Hide();
+}
+}
 
-                return presenter;
-            });
-        }
+private void SetupHoverEffects()
+{
+// 로고 호버 효과
+var logoIcon = this.FindControl<TextBlock>("LogoIcon");
+var logoText = this.FindControl<TextBlock>("LogoText");
+// The logo icon sits two levels below its button, so the button is found through the grandparent;
+// if that nesting changes, no hover colours are attached.
+if (logoIcon?.Parent?.Parent is Button logoButton)
+{
+logoButton.PointerEntered += (s, e) =>
+{
+// Entering sets the highlight colour and exiting restores the resting colour; the resting value
+// must match the one in the markup or the text changes colour after the first hover.
+if (logoIcon != null) logoIcon.Foreground = new SolidColorBrush(Color.Parse("#0078D4"));
+if (logoText != null) logoText.Foreground = new SolidColorBrush(Color.Parse("#0078D4"));
+};
+logoButton.PointerExited += (s, e) =>
+{
+if (logoIcon != null) logoIcon.Foreground = new SolidColorBrush(Color.Parse("#333"));
+if (logoText != null) logoText.Foreground = new SolidColorBrush(Color.Parse("#333"));
+};
+}
 
-        /// <summary>
-        /// Without these bindings the presenter would show nothing. They forward the host control's
-        /// content, content template and both content alignments.
-        /// </summary>
-        private static void BindPresenterContent(ContentPresenter presenter)
-        {
-            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-            presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
-            presenter.Bind(ContentPresenter.HorizontalContentAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty));
-            presenter.Bind(ContentPresenter.VerticalContentAlignmentProperty, new TemplateBinding(ContentControl.VerticalContentAlignmentProperty));
-        }
+// 구독 버튼 호버 효과
+var subscribeIcon = this.FindControl<TextBlock>("SubscribeIcon");
+var subscribeText = this.FindControl<TextBlock>("SubscribeText");
+var subscribeButton = this.FindControl<Button>("SubscribeButton");
+if (subscribeButton != null)
+{
+subscribeButton.PointerEntered += (s, e) =>
+{
+if (subscribeIcon != null) subscribeIcon.Foreground = new SolidColorBrush(Color.Parse("#66BB6A"));
+if (subscribeText != null) subscribeText.Foreground = new SolidColorBrush(Color.Parse("#66BB6A"));
+};
+subscribeButton.PointerExited += (s, e) =>
+{
+if (subscribeIcon != null) subscribeIcon.Foreground = new SolidColorBrush(Color.Parse("#4CAF50"));
+if (subscribeText != null) subscribeText.Foreground = new SolidColorBrush(Color.Parse("#4CAF50"));
+};
+}
 
-        /// <summary>
-        /// Item templates get the server item as their DataContext, so commands that live on the
-        /// window's view model must be reached by walking up to the Window and binding through its
-        /// DataContext.
-        /// </summary>
-        private static Binding WindowContextBinding(string path)
-        {
-            return new Binding("DataContext." + path)
-            {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
-            };
-        }
+// 공지사항 버튼 호버 효과
+var announcementIcon = this.FindControl<TextBlock>("AnnouncementIcon");
+var announcementText = this.FindControl<TextBlock>("AnnouncementText");
+var announcementButton = this.FindControl<Button>("AnnouncementButton");
+if (announcementButton != null)
+{
+announcementButton.PointerEntered += (s, e) =>
+{
+if (announcementIcon != null) announcementIcon.Foreground = new SolidColorBrush(Color.Parse("#546E7A"));
+if (announcementText != null) announcementText.Foreground = new SolidColorBrush(Color.Parse("#546E7A"));
+};
+announcementButton.PointerExited += (s, e) =>
+{
+if (announcementIcon != null) announcementIcon.Foreground = new SolidColorBrush(Color.Parse("#78909C"));
+if (announcementText != null) announcementText.Foreground = new SolidColorBrush(Color.Parse("#78909C"));
+};
+}
+}
 
-        /// <summary>
-        /// Builds each row in code; every plain Binding inside resolves against the server item,
-        /// not the window.
-        /// </summary>
-        private IDataTemplate CreateServerItemTemplate()
-        {
-            return new FuncDataTemplate<object>((item, nameScope) =>
-            {
-                var serverItem = new Border
-                {
-                    Name = "server-item",
-                    BorderThickness = new Thickness(1),
-                    CornerRadius = new CornerRadius(8),
-                    Padding = new Thickness(12, 10, 12, 10)
-                };
-                // Registering in the name scope lets styles or lookups find this border by name
-                // inside each generated row.
-                nameScope.Register("server-item", serverItem);
-                serverItem.Classes.Add("server-item");
-                // Background and border both depend on the same two flags, so a row that is
-                // connected and selected at once is resolved by the converter, not by two
-                // competing bindings.
-                serverItem.Bind(Border.BackgroundProperty, new MultiBinding
-                {
-                    Converter = (IMultiValueConverter)this.FindResource("ConnectedBgMultiConverter"),
-                    Bindings = { new Binding("IsConnected"), new Binding("IsSelected") }
-                });
-                serverItem.Bind(Border.BorderBrushProperty, new MultiBinding
-                {
-                    Converter = (IMultiValueConverter)this.FindResource("ConnectedBorderMultiConverter"),
-                    Bindings = { new Binding("IsConnected"), new Binding("IsSelected") }
-                });
+/// <summary>
+/// Same header refresh as in MainWindow_Loaded; it takes effect only if attached to Opened
+/// elsewhere, as the constructor attaches only Loaded.
+/// </summary>
+private void MainWindow_Opened(object sender, EventArgs e)
+{
+// 창이 열린 후 HeaderGrid 강제 렌더링 갱신 (더 강력하게)
+UpdateLayout();
+var headerGrid = this.FindControl<Grid>("HeaderGrid");
+if (headerGrid != null)
+{
+headerGrid.InvalidateMeasure();
+headerGrid.InvalidateArrange();
+headerGrid.UpdateLayout();
 
-                var grid = new Grid
-                {
-                    ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto")
-                };
-                serverItem.Child = grid;
+// HeaderGrid 내부의 모든 Button 강제 갱신
+foreach (var child in headerGrid.Children)
+{
+if (child is Avalonia.Controls.Control control)
+{
+control.InvalidateMeasure();
+control.InvalidateArrange();
+}
+}
+}
+}
 
-                var statusDot = new Border
-                {
-                    Width = 10,
-                    Height = 10,
-                    CornerRadius = new CornerRadius(5),
-                    VerticalAlignment = VerticalAlignment.Center,
-                    Margin = new Thickness(0, 0, 10, 0)
-                };
-                Grid.SetColumn(statusDot, 0);
-                statusDot.Bind(Border.BackgroundProperty, new Binding("DelayColor") { Converter = StringToBrushConverter.Instance });
-                statusDot.Bind(ToolTip.TipProperty, new Binding("DelayText"));
-                grid.Children.Add(statusDot);
+private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+{
+// XAML 로드 후 강제 렌더링 갱신 (더 강력하게)
+UpdateLayout();
+var headerGrid = this.FindControl<Grid>("HeaderGrid");
+if (headerGrid != null)
+{
+headerGrid.InvalidateMeasure();
+headerGrid.InvalidateArrange();
+headerGrid.UpdateLayout();
 
-                var infoPanel = new StackPanel
-                {
-                    VerticalAlignment = VerticalAlignment.Center,
-                    Margin = new Thickness(0, 0, 8, 0),
-                    HorizontalAlignment = HorizontalAlignment.Stretch
-                };
-                Grid.SetColumn(infoPanel, 1);
-                grid.Children.Add(infoPanel);
+// HeaderGrid 내부의 모든 Button 강제 갱신
+foreach (var child in headerGrid.Children)
+{
+if (child is Avalonia.Controls.Control control)
+{
+control.InvalidateMeasure();
+control.InvalidateArrange();
+}
+}
+}
 
-                var nameText = new TextBlock
-                {
-                    FontWeight = FontWeight.SemiBold,
-                    FontSize = 15,
-                    HorizontalAlignment = HorizontalAlignment.Stretch,
-                    Margin = new Thickness(0, 0, 0, 4)
-                };
-                nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
-                infoPanel.Children.Add(nameText);
+// 추가로 렌더링 강제 갱신
+Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+{
+UpdateLayout();
+var headerGridPost = this.FindControl<Grid>("HeaderGrid");
+if (headerGridPost != null)
+{
+headerGridPost.InvalidateMeasure();
+headerGridPost.InvalidateArrange();
+headerGridPost.UpdateLayout();
+foreach (var child in headerGridPost.Children)
+{
+if (child is Avalonia.Controls.Control control)
+{
+control.InvalidateMeasure();
+control.InvalidateArrange();
+}
+}
+}
+}, Avalonia.Threading.DispatcherPriority.Loaded);
+}
 
-                var statusText = new TextBlock
-                {
-                    FontSize = 12,
-                    FontWeight = FontWeight.SemiBold
-                };
-                statusText.Bind(TextBlock.TextProperty, new Binding("DelayText"));
-                // The status text shares the dot's brush so its colour always matches the dot.
-                statusText.Bind(TextBlock.ForegroundProperty, new Binding("DelayColor") { Converter = StringToBrushConverter.Instance });
-                infoPanel.Children.Add(statusText);
+private void HomeButton_Click(object sender, RoutedEventArgs e)
+{
+// Tab indices are 0 Home, 1 Settings and 2 MyPage, and must match the order the view model uses.
+_viewModel.CurrentTab = 0; // 0 = Home
+}
 
-                var connectButton = new Button
-                {
-                    Padding = new Thickness(10, 8, 10, 8),
-                    FontSize = 11,
-                    Margin = new Thickness(0, 0, 8, 0),
-                    MinWidth = 44,
-                    MinHeight = 36,
-                    VerticalAlignment = VerticalAlignment.Center
-                };
-                Grid.SetColumn(connectButton, 2);
-                connectButton.Bind(Button.CommandProperty, WindowContextBinding("ConnectCommand"));
-                // An empty Binding passes the row's own item, so the window command knows which
-                // server to act on.
-                connectButton.Bind(Button.CommandParameterProperty, new Binding());
-                connectButton.Classes.Add("primary");
-                var connectText = new TextBlock();
-                // The button label comes from IsConnected through the converter, so it switches
-                // between connect and disconnect without a separate property.
-                connectText.Bind(TextBlock.TextProperty, new Binding("IsConnected")
-                {
-                    Converter = MainWindowViewModel.ConnectionTextConverter
-                });
-                connectButton.Content = connectText;
-                grid.Children.Add(connectButton);
+private void SettingsButton_Click(object sender, RoutedEventArgs e)
+{
+_viewModel.CurrentTab = 1; // 1 = Settings
+}
 
-                var removeButton = new Button
-                {
-                    Content = "✕",
-                    FontSize = 12,
-                    Padding = new Thickness(10, 8, 10, 8),
-                    MinWidth = 36,
-                    MinHeight = 36,
-                    VerticalAlignment = VerticalAlignment.Center
-                };
-                Grid.SetColumn(removeButton, 3);
-                removeButton.Bind(Button.CommandProperty, WindowContextBinding("RemoveServerCommand"));
-                // As with connect, the command parameter is the row's item, which tells the window
-                // which server to remove.
-                removeButton.Bind(Button.CommandParameterProperty, new Binding());
-                removeButton.Classes.Add("danger");
-                grid.Children.Add(removeButton);
+private void MyPageButton_Click(object sender, RoutedEventArgs e)
+{
+_viewModel.CurrentTab = 2; // 2 = MyPage
+}
 
-                return serverItem;
-            });
-        }
-    }
+private void OpenMyPageWeb_Click(object sender, RoutedEventArgs e)
+{
+try
+{
+// 고정 웹 주소 열기
+Process.Start(new ProcessStartInfo("https://vpn-portal.example/mypage") { UseShellExecute = true });
+}
+catch (Exception ex)
+{
+_viewModel.StatusMessage = $"마이페이지를 열 수 없습니다: {ex.Message}";
+}
+}
+
+private void OpenAboutWindow_Click(object sender, RoutedEventArgs e)
+{
+try
+{
+var aboutWindow = new AboutWindow();
+// Modal to this window, but not awaited, so the handler returns at once and only errors thrown
+// while creating or opening the window are caught.
+aboutWindow.ShowDialog(this);
+}
+catch (Exception ex)
+{
+_viewModel.StatusMessage = $"앱 정보 창을 열 수 없습니다: {ex.Message}";
+}
+}
+
+private void OpenUpdateWindow()
+{
+// UI 스레드에서 실행되므로 Show()로 창 표시
+try
+{
+var updateWindow = new UpdateWindow();
+// Shown modeless, so the main window stays usable while updates are checked.
+updateWindow.Show();
+}
+catch (Exception ex)
+{
+_viewModel.StatusMessage = $"업데이트 윈도우를 열 수 없습니다: {ex.Message}";
+}
+}
+
+private void LogoButton_Click(object sender, RoutedEventArgs e)
+{
+try
+{
+Process.Start(new ProcessStartInfo("https://vpn-portal.example") { UseShellExecute = true });
+}
+catch (Exception ex)
+{
+_viewModel.StatusMessage = $"홈페이지를 열 수 없습니다: {ex.Message}";
+}
+}
+
+private void SubscribeButton_Click(object sender, RoutedEventArgs e)
+{
+try
+{
+Process.Start(new ProcessStartInfo("https://vpn-portal.example/register") { UseShellExecute = true });
+}
+catch (Exception ex)
+{
+_viewModel.StatusMessage = $"구독 페이지를 열 수 없습니다: {ex.Message}";
+}
+}
+
+private void AnnouncementButton_Click(object sender, RoutedEventArgs e)
+{
+try
+{
+Process.Start(new ProcessStartInfo("https://vpn-portal.example/announcements") { UseShellExecute = true });
+}
+catch (Exception ex)
+{
+_viewModel.StatusMessage = $"공지사항 페이지를 열 수 없습니다: {ex.Message}";
+}
+}
+
+private async System.Threading.Tasks.Task<bool> ShowConfirmDisconnectDialog(string message)
+{
+try
+{
+var result = await MsBox.Avalonia.MessageBoxManager
+.GetMessageBoxStandard("연결 확인", message, MsBox.Avalonia.Enums.ButtonEnum.YesNo)
+.ShowWindowDialogAsync(this);
+
+// Closing the box without choosing yields a result other than Yes, which counts as No.
+return result == MsBox.Avalonia.Enums.ButtonResult.Yes;
+}
+catch (Exception ex)
+{
+// 다이얼로그 표시 실패 시 기본적으로 진행 허용하지 않음
+_viewModel.StatusMessage = $"다이얼로그 표시 오류: {ex.Message}";
+// If the dialog cannot be shown, the answer is treated as No, so the connection is kept rather
+// than dropped without consent.
+return false;
+}
+}
+
+private async System.Threading.Tasks.Task<bool> ShowLanguageRestartDialog()
+{
+try
+{
+var title = "Language / 언어 / 语言";
+var message = "To fully apply the language change, the app must restart.\n" +
+"Would you like to restart now?\n\n" +
+"언어 변경을 완전히 적용하려면 앱을 재시작해야 합니다.\n" +
+"지금 재시작하시겠습니까?\n\n" +
+"要完全应用语言更改，需要重新启动应用程序。\n" +
+"您要立即重新启动吗?";
+var result = await MsBox.Avalonia.MessageBoxManager
+.GetMessageBoxStandard(title, message, MsBox.Avalonia.Enums.ButtonEnum.YesNo)
+.ShowWindowDialogAsync(this);
+return result == MsBox.Avalonia.Enums.ButtonResult.Yes;
+}
+catch (Exception)
+{
+// Any failure counts as declining the restart, so the app never restarts without an explicit Yes.
+return false;
+}
+}
+}
 }
