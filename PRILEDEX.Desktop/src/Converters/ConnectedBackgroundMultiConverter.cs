@@ -7,7 +7,7 @@ using Avalonia.Media;
 namespace PRILEDEX.Desktop.Converters;
 
 /// <summary>
-/// 根据连接状态计算Border背景颜色的转换器
+/// 根据连接和选中状态计算Border背景颜色的转换器
 /// </summary>
 public class ConnectedBackgroundMultiConverter : IMultiValueConverter
 {
@@ -20,15 +20,15 @@ public class ConnectedBackgroundMultiConverter : IMultiValueConverter
         
         // "as bool?" maps null or non-bool values to false instead of throwing.
         var isConnected = values[0] as bool? ?? false;
-        var isConnecting = values[1] as bool? ?? false;
+        var isSelected = values[1] as bool? ?? false;
         
-        // Connected is checked first, so it wins over connecting; the idle colour matches the
+        // Connected is checked first, so it wins over selected; the idle colour matches the
         // too-few-values case.
         if (isConnected)
         {
             return new SolidColorBrush(Color.Parse("#E8F5E9")); // light green
         }
-        else if (isConnecting)
+        else if (isSelected)
         {
             return new SolidColorBrush(Color.Parse("#E3F2FD")); // BlueLightBrush
         }
