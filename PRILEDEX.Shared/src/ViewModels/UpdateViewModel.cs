@@ -21,7 +21,7 @@ public class UpdateViewModel : ReactiveObject
     #region private prop
 
     /// <summary>
-    /// Key for the geo entry in _lstUpdated. UpdatedPlusPlus finds entries by this exact string.
+    /// Key for the geo entry in _lstUpdated. MarkFinished finds entries by this exact string.
     /// </summary>
     private const string _geo = "GeoFiles";
     private readonly string _v2rayN = ECoreType.v2rayN.ToString();
@@ -50,7 +50,7 @@ public class UpdateViewModel : ReactiveObject
 
     #endregion private prop
 
-    #region Propertus
+    #region Properties
 
     public bool CheckPreRelease
     {
@@ -228,13 +228,13 @@ public class UpdateViewModel : ReactiveObject
             await UpdateViewGeo(msg);
             if (success)
             {
-                UpdatedPlusPlus(_geo, "");
+                MarkFinished(_geo, "");
             }
         }).UpdateGeoFileAll().ContinueWith((_) =>
         {
             // Runs when the service task ends, even if it faulted, so the entry is always marked
             // finished. The empty name keeps any file name already recorded by a success callback.
-            UpdatedPlusPlus(_geo, "");
+            MarkFinished(_geo, "");
         });
     }
 
@@ -246,11 +246,11 @@ public class UpdateViewModel : ReactiveObject
             await UpdateViewV2rayN(msg);
             if (success)
             {
-                UpdatedPlusPlus(_v2rayN, msg);
+                MarkFinished(_v2rayN, msg);
             }
         }).CheckUpdateGuiN(preRelease).ContinueWith((_) =>
         {
-            UpdatedPlusPlus(_v2rayN, "");
+            MarkFinished(_v2rayN, "");
         });
     }
 
@@ -262,11 +262,11 @@ public class UpdateViewModel : ReactiveObject
             await UpdateViewCore(type.ToString(), msg);
             if (success)
             {
-                UpdatedPlusPlus(type.ToString(), msg);
+                MarkFinished(type.ToString(), msg);
             }
         }).CheckUpdateCore(type, preRelease).ContinueWith((_) =>
         {
-            UpdatedPlusPlus(type.ToString(), "");
+            MarkFinished(type.ToString(), "");
         });
     }
 
@@ -274,7 +274,7 @@ public class UpdateViewModel : ReactiveObject
     /// Marks the entry for coreType as finished and records fileName only when it is non-empty.
     /// Unknown keys are ignored, which happens when that component was not enabled in this run.
     /// </summary>
-    private void UpdatedPlusPlus(string coreType, string fileName)
+    private void MarkFinished(string coreType, string fileName)
     {
         var item = _lstUpdated.FirstOrDefault(x => x.CoreType == coreType);
         if (item == null)
@@ -291,12 +291,6 @@ public class UpdateViewModel : ReactiveObject
 
     private async Task UpdateFinished()
     {
-        if (_lstUpdated.Count > 0)
-        {
-            var ct = _lstUpdated.Count(x => x.IsFinished == true);
-            var count = _lstUpdated.Count;
-        }
-
         await Task.CompletedTask;
     }
 
