@@ -26,7 +26,7 @@ namespace PRILEDEX.Desktop.Views
         /// templates. The background is fully transparent rather than null, so the whole padded
         /// area still takes pointer input.
         /// </summary>
-        private static readonly IBrush TransparentBrush = new ImmutableSolidColorBrush(Color.FromUInt32(0x00FFFFFF));
+        private static readonly IBrush TransparentBrush = new ImmutableSolidColorBrush(Colors.Transparent);
         private static readonly IBrush LightGreenBrush = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF81C784));
         private static readonly IBrush BlueGreyBrush = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFB0BEC5));
         private static readonly IBrush GreenBrush = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF4CAF50));

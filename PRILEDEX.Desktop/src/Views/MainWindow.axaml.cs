@@ -54,8 +54,8 @@ SetupHoverEffects();
 if (Program.ProgramStarted != null)
 {
 // With executeOnlyOnce false the wait re-arms after each signal, so every later launch that sets
-// the event brings this window back, not just the first; -1 means no timeout.
-ThreadPool.RegisterWaitForSingleObject(Program.ProgramStarted, OnProgramStarted, null, -1, false);
+// the event brings this window back, not just the first.
+ThreadPool.RegisterWaitForSingleObject(Program.ProgramStarted, OnProgramStarted, null, Timeout.Infinite, false);
 }
 }
 
