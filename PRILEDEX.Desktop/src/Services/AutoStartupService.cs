@@ -91,8 +91,7 @@ public class AutoStartupService : IAutoStartupService
     {
         try
         {
-            var path = Environment.ProcessPath;
-            return path;
+            return Environment.ProcessPath;
         }
         catch
         {

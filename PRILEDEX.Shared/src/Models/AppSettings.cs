@@ -17,8 +17,8 @@ public class AppSettings
     public string Language { get; set; } = "ko";
 
     /// <summary>
-    /// The TUN flag and the system proxy settings are stored independently. The shown code does not
-    /// enforce that one disables the other.
+    /// The TUN flag and the system proxy settings are stored independently. Nothing here makes one
+    /// disable the other.
     /// </summary>
     public bool EnableTun { get; set; } = false;
 

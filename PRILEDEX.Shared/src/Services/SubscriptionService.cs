@@ -75,9 +75,9 @@ public class SubscriptionService
             }
 
             // VLESS 서버만 필터링하여 가져오기
-            var VlessServers = await GetVlessServersAsync();
+            var vlessServers = await GetVlessServersAsync();
             // The count covers the VLESS profiles from this subscription.
-            OnSubscriptionUpdated(VlessServers.Count(x => x.Subid == subItem.Id), subscriptionUrl);
+            OnSubscriptionUpdated(vlessServers.Count(x => x.Subid == subItem.Id), subscriptionUrl);
             return true;
         }
         catch (Exception ex)
@@ -123,8 +123,8 @@ public class SubscriptionService
             {
                 return false;
             }
-            var VlessServers = await GetVlessServersAsync();
-            OnSubscriptionUpdated(VlessServers.Count, "전체 구독");
+            var vlessServers = await GetVlessServersAsync();
+            OnSubscriptionUpdated(vlessServers.Count, "전체 구독");
             return true;
         }
         catch (Exception ex)
