@@ -57,19 +57,9 @@ public class SubscriptionService
             }
 
             // 서버 목록 업데이트
-            var failed = false;
-            await SubscriptionHandler.UpdateProcess(_config, subItem.Id, false, async (bool success, string message) =>
-            {
-                // A failure reported by the handler raises ErrorOccurred, and the method returns
-                // false without raising SubscriptionUpdated.
-                if (!success)
-                {
-                    failed = true;
-                    OnError(message);
-                }
-                await Task.CompletedTask;
-            });
-            if (failed)
+            // A failure reported by the handler raises ErrorOccurred, and the method returns
+            // false without raising SubscriptionUpdated.
+            if (!await UpdateProcessAsync(subItem.Id))
             {
                 return false;
             }
@@ -107,19 +97,8 @@ public class SubscriptionService
     {
         try
         {
-            var failed = false;
-            await SubscriptionHandler.UpdateProcess(_config, string.Empty, false, async (bool success, string message) =>
-            {
-                if (!success)
-                {
-                    failed = true;
-                    OnError(message);
-                }
-                await Task.CompletedTask;
-            });
-
             // As above, a handler failure gives false and no success event.
-            if (failed)
+            if (!await UpdateProcessAsync(string.Empty))
             {
                 return false;
             }
@@ -132,6 +111,25 @@ public class SubscriptionService
             OnError($"구독 업데이트 중 오류 발생: {ex.Message}");
             return false;
         }
+    }
+
+    /// <summary>
+    /// Runs the handler's update of one subscription, or of all with an empty id. A failure that
+    /// the handler reports raises ErrorOccurred and gives false.
+    /// </summary>
+    private async Task<bool> UpdateProcessAsync(string subscriptionId)
+    {
+        var failed = false;
+        await SubscriptionHandler.UpdateProcess(_config, subscriptionId, false, async (bool success, string message) =>
+        {
+            if (!success)
+            {
+                failed = true;
+                OnError(message);
+            }
+            await Task.CompletedTask;
+        });
+        return !failed;
     }
 
     /// <summary>
